@@ -173,10 +173,21 @@ namespace BRATAVIK.Idavoll
             IReadOnlyList<DungeonRecord> all = Dungeons.All();
             List<DungeonRecord> shown = new List<DungeonRecord>();
 
-            // A filter is matched against the prefab name as a substring; with no filter, the 20
-            // nearest to the anchor are shown instead.
+            // 'radius <m>' shows the placed ones within that many metres of the anchor, nearest
+            // first. Any other filter is matched against the prefab name as a substring; with no
+            // filter, the 20 nearest to the anchor are shown instead.
             string filter = a.Length > 1 ? a[1] : null;
-            if (!string.IsNullOrEmpty(filter))
+            if (a.Length > 2 && string.Equals(filter, "radius", StringComparison.OrdinalIgnoreCase) &&
+                float.TryParse(a[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float radius))
+            {
+                Vector3 at = AnchorPosition();
+                foreach (DungeonRecord r in Dungeons.Nearest(at, int.MaxValue))
+                {
+                    float dx = r.Position.x - at.x, dz = r.Position.z - at.z;
+                    if (dx * dx + dz * dz <= radius * radius) shown.Add(r);
+                }
+            }
+            else if (!string.IsNullOrEmpty(filter))
             {
                 foreach (DungeonRecord r in all)
                 {

@@ -35,12 +35,14 @@ namespace BRATAVIK.Idavoll
         public static int Revision { get; private set; }
 
         /// <summary>
-        /// Lets the UI show a locally made result through the same channel as a server report.
+        /// Lets the UI show a locally made result through the same channel as a server report,
+        /// which is also echoed to the console.
         /// </summary>
         public static void SetLocalReport(string text)
         {
             LastReport = text ?? string.Empty;
             Revision++;
+            EchoToConsole(LastReport);
         }
 
         public static string ConfigPath
