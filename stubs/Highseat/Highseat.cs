@@ -1,4 +1,4 @@
-// Stand-in for the Highseat tab host plugin (BRATAVIK.Highseat) and its shared theme
+// Stand-in for the tab host plugin (BRATAVIK.Highseat) and its shared theme
 // (BRATAVIK.Shared.Theme): a plugin that keeps registered tabs, and a window that selects one and
 // draws it about 1000 x 640. The theme's styles are plain named styles; its fills draw nothing.
 using System;
@@ -44,7 +44,7 @@ namespace BRATAVIK.Highseat
         {
             HighseatTab tab = HighseatTabs.Selected;
             if (tab == null) return;
-            GUI.Label(new Rect(0f, -30f, 1000f, 24f), "HIGHSEAT  >  " + tab.Label, null);
+            GUI.Label(new Rect(0f, -30f, 1000f, 24f), "[ " + tab.Label + " ]", null);
             tab.Draw(new Rect(0f, 0f, 1000f, 640f));
         }
     }
