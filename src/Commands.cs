@@ -183,8 +183,7 @@ namespace BRATAVIK.Idavoll
                 Vector3 at = AnchorPosition();
                 foreach (DungeonRecord r in Dungeons.Nearest(at, int.MaxValue))
                 {
-                    float dx = r.Position.x - at.x, dz = r.Position.z - at.z;
-                    if (dx * dx + dz * dz <= radius * radius) shown.Add(r);
+                    if (Dungeons.SqrXZ(r.Position, at) <= radius * radius) shown.Add(r);
                 }
             }
             else if (!string.IsNullOrEmpty(filter))

@@ -137,7 +137,7 @@ namespace BRATAVIK.Idavoll
             return d;
         }
 
-        private static float SqrXZ(Vector3 a, Vector3 b)
+        internal static float SqrXZ(Vector3 a, Vector3 b)
         {
             var dx = a.x - b.x;
             var dz = a.z - b.z;
