@@ -245,9 +245,10 @@ namespace BRATAVIK.Idavoll.Tests
         public void WorldCloses_FlushesTheHistoryForTheNextStart()
         {
             string dir = Host.NewDir();
-            Host.Run(dir, ServerWithPlayer, "idavoll_reset 3 0", "wait 1", "goto 192 -60", "wait 1");
+            Assert.DoesNotContain("abandoning", Host.Run(dir, ServerWithPlayer, "idavoll_reset 3 0", "wait 1", "goto 192 -60", "wait 1"));
             Assert.Equal(1, JsonValue.Parse(File.ReadAllText(Config(dir, "bratavik.valheim.idavoll.state.json")))["dungeons"]["3,0"]["resets"].AsInt(0));
             Assert.Matches(@"Crypt2 +\(3,0\) +in 2d 0h +\d+m ago, 1x", Host.Run(dir, Server, "idavoll_status crypt"));
+            Assert.Contains("abandoning the reset of Crypt2 because the world closed", Host.Run(dir, Server, "idavoll_reset 3 0 force", "wait 1"));
         }
     }
 }
