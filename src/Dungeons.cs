@@ -75,7 +75,7 @@ namespace BRATAVIK.Idavoll
                     Prefab          = name,
                     Position        = inst.m_position,
                     Radius          = Mathf.Max(inst.m_location.m_exteriorRadius, inst.m_location.m_interiorRadius),
-                    Unique          = unique,
+                    Unique          = inst.m_location.m_unique,
                     Placed          = inst.m_placed,
                     IntervalHours   = interval,
                     HoursSinceReset = Clock.HoursSince(state, rules),

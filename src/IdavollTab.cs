@@ -164,13 +164,13 @@ namespace BRATAVIK.Idavoll
 
             // apply / revert
             var actR = new Rect(r.x, r.yMax - BtnH, r.width, BtnH);
-            // Save and Revert show only while a draft exists; a status message takes their place
-            // after saving or reverting.
+            // Save and Revert show only while a draft exists, beside the reason a save failed; a
+            // status message takes their place after saving or reverting.
             if (_draft != null)
             {
                 if (GUI.Button(new Rect(actR.x,       actR.y, 130f, BtnH), "Save",   Theme.BtnPrimary)) Apply();
                 if (GUI.Button(new Rect(actR.x + 138, actR.y, 130f, BtnH), "Revert", Theme.Btn))         { _draft = null; _status = "Reverted to the server's table."; }
-                var note = stale
+                var note = !string.IsNullOrEmpty(_status) ? _status : stale
                     ? "The server changed the table while you were editing. Saving overwrites it."
                     : "Unsaved changes.";
                 GUI.Label(new Rect(actR.x + 280f, actR.y + 7f, actR.width - 280f, 20f), note, stale ? Theme.Small : Theme.Small);
@@ -362,6 +362,7 @@ namespace BRATAVIK.Idavoll
             {
                 _draft      = RuleTable.Current.Clone();
                 _draftFrom  = ConfigSync.Revision;
+                _status     = string.Empty;
             }
             return _draft;
         }
