@@ -62,7 +62,7 @@ namespace BRATAVIK.Idavoll
                 // A unique location is excluded only while SkipUniqueLocations is on; otherwise it
                 // gets an interval like any other.
                 var unique   = inst.m_location.m_unique && rules.SkipUniqueLocations;
-                var interval = unique ? (double?)null : rules.IntervalFor(name);
+                var interval = unique ? null : rules.IntervalFor(name);
                 // skipped unique locations and those without an interval are not listed
                 if (!interval.HasValue) continue;
 

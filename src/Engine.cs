@@ -242,16 +242,16 @@ namespace BRATAVIK.Idavoll
                     dungeons.Set(kv.Key, JsonValue.NewObject()
                         .Set("prefab", kv.Value.Prefab)
                         .Set("lastResetWorldTime", kv.Value.LastResetWorldTime)
-                        .Set("lastResetUtcTicks", (double)kv.Value.LastResetUtcTicks)
+                        .Set("lastResetUtcTicks", kv.Value.LastResetUtcTicks)
                         .Set("resets", kv.Value.Resets));
                 }
 
                 var root = JsonValue.NewObject()
                     .Set("version", WireVersion)
-                    .Set("worldUid", (double)_worldUid)
+                    .Set("worldUid", _worldUid)
                     .Set("worldName", ZNet.World?.m_name ?? string.Empty)
                     .Set("baselineWorldTime", _baseline?.LastResetWorldTime ?? 0.0)
-                    .Set("baselineUtcTicks", (double)(_baseline?.LastResetUtcTicks ?? 0L))
+                    .Set("baselineUtcTicks", _baseline?.LastResetUtcTicks ?? 0L)
                     .Set("dungeons", dungeons);
 
                 string path = StatePath;

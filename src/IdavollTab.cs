@@ -173,7 +173,7 @@ namespace BRATAVIK.Idavoll
                 var note = !string.IsNullOrEmpty(_status) ? _status : stale
                     ? "The server changed the table while you were editing. Saving overwrites it."
                     : "Unsaved changes.";
-                GUI.Label(new Rect(actR.x + 280f, actR.y + 7f, actR.width - 280f, 20f), note, stale ? Theme.Small : Theme.Small);
+                GUI.Label(new Rect(actR.x + 280f, actR.y + 7f, actR.width - 280f, 20f), note, Theme.Small);
             }
             else if (!string.IsNullOrEmpty(_status))
             {
