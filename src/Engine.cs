@@ -287,9 +287,9 @@ namespace BRATAVIK.Idavoll
             // Clearance is measured from the location centre: the larger of the two radii plus the
             // configured margin. Example: radius 32 and margin 20 give 52 m, compared squared as
             // 2704 so no root is taken per peer.
-            float half = Mathf.Max(li.m_location.m_exteriorRadius, li.m_location.m_interiorRadius) +
-                         (float)RuleTable.Current.PlayerClearanceMeters;
-            float limit = half * half;
+            float clearance = Mathf.Max(li.m_location.m_exteriorRadius, li.m_location.m_interiorRadius) +
+                              (float)RuleTable.Current.PlayerClearanceMeters;
+            float limit = clearance * clearance;
 
             foreach (ZNetPeer peer in ZNet.instance.GetPeers())
             {
@@ -310,7 +310,7 @@ namespace BRATAVIK.Idavoll
                 float dz = p.z - li.m_position.z;
                 if (dx * dx + dz * dz < limit)
                     return (peer.m_playerName ?? "somebody") + " is within " +
-                           Mathf.Sqrt(dx * dx + dz * dz).ToString("0") + "m of it (clearance is " + half.ToString("0") +
+                           Mathf.Sqrt(dx * dx + dz * dz).ToString("0") + "m of it (clearance is " + clearance.ToString("0") +
                            "m). Use force to override.";
             }
 
